@@ -56,7 +56,7 @@ public partial class MainWindow : Window
             FontSize = 12,
             Foreground = this.FindResource("AshDim") as IBrush,
         };
-        subtitle.Bind(TextBlock.TextProperty, new Binding("Subtitle"));
+        subtitle.Bind(TextBlock.TextProperty, new Binding("Date"));
 
         var text = new StackPanel
         {
@@ -94,12 +94,12 @@ public partial class MainWindow : Window
             Content = frame,
         };
         button.Classes.Add("art");
-        button.Bind(Button.CommandProperty, new Binding("DataContext.OpenLinkCommand")
+        button.Bind(Button.CommandProperty, new Binding("DataContext.OpenNewsCommand")
         {
             RelativeSource = new RelativeSource(RelativeSourceMode.FindAncestor) { AncestorType = typeof(ItemsControl) },
         });
         button.Bind(Button.CommandParameterProperty, new Binding());
-        button.Bind(ToolTip.TipProperty, new Binding("Link"));
+        button.Bind(ToolTip.TipProperty, new Binding("Url"));
         return button;
     }
 }

@@ -8,7 +8,7 @@ namespace QUALARA.Launcher;
 
 internal static partial class Program
 {
-    private const string WindowTitle = "MU International";
+    internal const string WindowTitle = "MU International";
 
     [STAThread]
     public static int Main(string[] args)

@@ -15,6 +15,12 @@ using QUALARA.Launcher.Services;
 
 namespace QUALARA.Launcher.ViewModels;
 
+/// <summary>Where the launcher is; App parses <c>--state</c> by these names.</summary>
+public enum Stage { Install, Checking, Verifying, Downloading, Applying, SelfUpdate, Ready, Offline, Playing, Maintenance, Error }
+
+/// <summary>What the orb shows.</summary>
+public enum OrbGlyph { Play, Download, Retry, Wait, Busy }
+
 /// <summary>
 /// The whole launcher.
 /// </summary>

@@ -52,7 +52,7 @@ public sealed partial class SettingsViewModel : ObservableObject
     public string[] DamageViewOptions => GameSettingsStore.DamageViewOptions;
 
     public string[] Resolutions { get; }
-    public string[] WindowModeOptions { get; } = { "Borderless", "Fullscreen", "Windowed" };
+    public string[] WindowModeOptions { get; } = { "Fullscreen", "Borderless", "Windowed" };
     public string[] Tabs { get; } = { "Graphics", "Display", "Audio", "Game", "Launcher" };
     public string[] GameWindowOptions { get; } = Enumerable.Range(1, 5).Select(n => n.ToString()).ToArray();
 

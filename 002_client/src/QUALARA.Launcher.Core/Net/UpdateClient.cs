@@ -108,8 +108,8 @@ public sealed class ObjectDownloader
     public async Task FetchAllAsync(
         IReadOnlyCollection<ObjectRef> objects,
         Action<long> onBytes,
-        Action<ObjectRef>? onDone,
-        CancellationToken ct)
+        Action<ObjectRef>? onDone = null,
+        CancellationToken ct = default)
     {
         Directory.CreateDirectory(stagingDir);
         // largest first, so the biggest object isn't the last one still downloading

@@ -2,7 +2,6 @@ using System;
 using System.Globalization;
 using System.Text.Json;
 using System.Text.Json.Nodes;
-using QUALARA.Launcher.Core.Platforms;
 
 namespace QUALARA.Launcher.Core.Settings;
 

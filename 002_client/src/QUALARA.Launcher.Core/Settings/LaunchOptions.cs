@@ -1,7 +1,6 @@
 using System;
 using System.Collections.Generic;
 using QUALARA.Launcher.Core.IO;
-using QUALARA.Launcher.Core.Platforms;
 
 namespace QUALARA.Launcher.Core.Settings;
 

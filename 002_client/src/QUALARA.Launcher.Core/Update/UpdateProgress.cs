@@ -1,5 +1,7 @@
 namespace QUALARA.Launcher.Core.Update;
 
+public enum UpdatePhase { Checking, Verifying, Downloading, Applying, Ready }
+
 /// <summary>One progress tick: what the UI shows and what headless logs.</summary>
 public sealed record UpdateProgress(
     UpdatePhase Phase, long Done, long Total,

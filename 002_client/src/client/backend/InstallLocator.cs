@@ -1,5 +1,9 @@
 namespace QUALARA.Launcher.Core;
 
+/// <summary>How the install was found: Direct is the preview's given folder; OrphanRelocated a
+///     recorded install the launcher was moved away from.</summary>
+public enum InstallFind { Found, Adopted, Fresh, Missing, Direct, OrphanRelocated }
+
 public sealed record InstallLocation(
     InstallFind Kind,
     string Root,

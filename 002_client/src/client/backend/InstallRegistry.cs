@@ -2,6 +2,12 @@ using Microsoft.Win32;
 
 namespace QUALARA.Launcher.Core;
 
+/// <summary>Where the launcher records its install root, per user.</summary>
+public interface IInstallRegistry
+{
+    string? InstallDir { get; set; }
+}
+
 public sealed class WindowsInstallRegistry : IInstallRegistry
 {
     /// <summary>One registry location for every copy of the launcher: a per-executable

@@ -2,6 +2,8 @@ using QUALARA.Launcher.Core.Protocol;
 
 namespace QUALARA.Launcher.Core;
 
+public enum GamePlatform { Windows, Linux }
+
 /// <summary>
 ///     The three places the launcher's behaviour is allowed to differ by OS: which
 ///     build of the game it installs, whether the file may be executed, and where
@@ -69,6 +71,9 @@ public static class Platform
 
     public static void MakeExecutable(string path)
     {
+        if (OperatingSystem.IsWindows()) return;
+        const UnixFileMode exec = UnixFileMode.UserExecute | UnixFileMode.GroupExecute | UnixFileMode.OtherExecute;
+        File.SetUnixFileMode(path, File.GetUnixFileMode(path) | exec);
     }
 
     /// <summary>
