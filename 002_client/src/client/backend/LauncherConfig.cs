@@ -72,8 +72,27 @@ public sealed class LauncherConfig
                        """
     });
 
-    private static LauncherConfig Debuggable(LauncherConfig c)
+    /// <summary>
+    ///     The one place a setting points the launcher elsewhere, at the local stand-ins:
+    ///     TALLEDEX_MIRRORS (base URLs separated by ';', each ending in '/'), TALLEDEX_SITE (no
+    ///     trailing slash) and TALLEDEX_PUBLIC_KEY (the path of a PEM public key).
+    /// </summary>
+    internal static LauncherConfig Debuggable(LauncherConfig c)
     {
-        return c;
+        var mirrors = Environment.GetEnvironmentVariable("TALLEDEX_MIRRORS");
+        var site = Environment.GetEnvironmentVariable("TALLEDEX_SITE");
+        var key = Environment.GetEnvironmentVariable("TALLEDEX_PUBLIC_KEY");
+        if (string.IsNullOrEmpty(mirrors) && string.IsNullOrEmpty(site) && string.IsNullOrEmpty(key)) return c;
+        return new LauncherConfig
+        {
+            ProductName = c.ProductName,
+            Platform = c.Platform,
+            GameFolder = c.GameFolder,
+            PlayerPrefsKey = c.PlayerPrefsKey,
+            Channel = c.Channel,
+            Mirrors = string.IsNullOrEmpty(mirrors) ? c.Mirrors : mirrors.Split(';', StringSplitOptions.RemoveEmptyEntries),
+            SiteUrl = string.IsNullOrEmpty(site) ? c.SiteUrl : site,
+            PublicKeyPem = string.IsNullOrEmpty(key) ? c.PublicKeyPem : File.ReadAllText(key)
+        };
     }
 }
