@@ -1,4 +1,4 @@
-using System.ComponentModel;
+using System.Reflection;
 using Avalonia.Headless.XUnit;
 using QUALARA.Launcher.Core;
 using QUALARA.Launcher.Core.IO;
@@ -137,6 +137,12 @@ public class UpdateJobTests
 
         cdn.Publish("1.0.0", 2);
         await vm.OrbCommand.ExecuteAsync(null);
+        Assert.Equal(Stage.Ready, vm.Stage);
+        // On a display the check's last tick can arrive after Ready: it must not put the orb back to busy.
+        var engine = typeof(MainViewModel).GetField("_engine", BindingFlags.NonPublic | BindingFlags.Instance)!.GetValue(vm)!;
+        ((Action<UpdateProgress>)typeof(UpdateEngine).GetField("Progress", BindingFlags.NonPublic | BindingFlags.Instance)!.GetValue(engine)!)
+            (new UpdateProgress(UpdatePhase.Verifying, 0, 0));
+        Avalonia.Threading.Dispatcher.UIThread.RunJobs();
         Assert.Equal(Stage.Ready, vm.Stage);
         Assert.Null(vm.Notice);
     }

@@ -385,6 +385,8 @@ public sealed partial class MainViewModel : ObservableObject
 
     private void OnProgress(UpdateProgress p)
     {
+        // A tick posted as a run ended can arrive after it: it must not undo the run's outcome.
+        if (Stage is not (Stage.Checking or Stage.Verifying or Stage.Downloading or Stage.Applying)) return;
         switch (p.Phase)
         {
             case UpdatePhase.Verifying:
