@@ -62,6 +62,26 @@ public class UpdateJobTests
         Assert.False(Directory.Exists(layout.Staging));
     }
 
+    [AvaloniaFact]
+    public async Task LocatedGame_IsVerifiedNotDownloaded()
+    {
+        using var home = new TestHome();
+        using var cdn = new StandIns(home);
+        cdn.Publish("1.0.0", 1);
+        var layout = cdn.NewInstall();   // what Locate existing leaves: .qualara beside the player's Game
+        foreach (var f in Directory.EnumerateFiles(cdn.GameSrc, "*", SearchOption.AllDirectories))
+        {
+            var to = Path.Combine(layout.Game, Path.GetRelativePath(cdn.GameSrc, f));
+            Directory.CreateDirectory(Path.GetDirectoryName(to)!);
+            File.Copy(f, to);
+        }
+        var vm = Launcher(cdn.Config(), layout);
+        var seen = Stages(vm);
+        await vm.StartAsync();
+        Assert.Equal([Stage.Verifying, Stage.Ready], seen);
+        Assert.Equal("1.0.0", new UpdateEngine(cdn.Config(), layout, new HttpClient()).LoadState().Version);
+    }
+
     private static T Json<T>(string root, string key) where T : class =>
         SafeFs.ReadJson(Path.Combine(root, key), (System.Text.Json.Serialization.Metadata.JsonTypeInfo<T>)ProtocolJson.Default.GetTypeInfo(typeof(T))!)!;
 
