@@ -27,6 +27,16 @@ public class UpdateJobTests
         Assert.True(done(), "timed out");
     }
 
+    /// <summary>1.0.0 published and installed through the launcher.</summary>
+    private static async Task<(InstallLayout, MainViewModel)> Installed(StandIns cdn, LauncherConfig cfg)
+    {
+        cdn.Publish("1.0.0", 1);
+        var layout = cdn.NewInstall();
+        var vm = Launcher(cfg, layout);
+        await vm.StartAsync();
+        return (layout, vm);
+    }
+
     private static string Launches(InstallLayout layout) => Path.Combine(layout.Game, "launches.txt");
 
     [AvaloniaFact]
@@ -90,10 +100,7 @@ public class UpdateJobTests
     {
         using var home = new TestHome();
         using var cdn = new StandIns(home);
-        cdn.Publish("1.0.0", 1);
-        var layout = cdn.NewInstall();
-        var vm = Launcher(cdn.Config(), layout);
-        await vm.StartAsync();
+        var (layout, vm) = await Installed(cdn, cdn.Config());
         vm.Settings.Reload();
         Assert.False(vm.Settings.GameSettingsAvailable);
         vm.Settings.OverrideDisplay = true;
@@ -116,10 +123,8 @@ public class UpdateJobTests
     {
         using var home = new TestHome();
         using var cdn = new StandIns(home);
-        cdn.Publish("1.0.0", 1);
-        var layout = cdn.NewInstall();
         var cfg = cdn.Config();
-        await Launcher(cfg, layout).StartAsync();
+        var (layout, _) = await Installed(cdn, cfg);
 
         cdn.Stop();
         var vm = Launcher(cfg, layout);
@@ -172,10 +177,7 @@ public class UpdateJobTests
     {
         using var home = new TestHome();
         using var cdn = new StandIns(home);
-        cdn.Publish("1.0.0", 1);
-        var layout = cdn.NewInstall();
-        var vm = Launcher(cdn.Config(), layout);
-        await vm.StartAsync();
+        var (layout, vm) = await Installed(cdn, cdn.Config());
 
         // Same size, same time: only a rehash can tell.
         var noise = Path.Combine(layout.Game, "Data", "noise.bin");
