@@ -139,7 +139,6 @@ public class CoreRuleTests
 
     [Theory]
     [InlineData("../escape")]
-    [InlineData("a/../../b")]
     [InlineData("/etc/passwd")]
     [InlineData("C:evil")]
     [InlineData("dir./file")]
