@@ -39,9 +39,7 @@ public static class Cli
                     using (var server = Server.Start(args[1], int.Parse(args[2])))
                     {
                         Console.WriteLine($"serving {Path.GetFullPath(args[1])} at {server.Url}  (Ctrl+C stops)");
-                        var stop = new ManualResetEventSlim();
-                        Console.CancelKeyPress += (_, e) => { e.Cancel = true; stop.Set(); };
-                        stop.Wait();
+                        server.WaitForShutdown();
                     }
                     return 0;
             }

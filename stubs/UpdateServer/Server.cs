@@ -2,6 +2,7 @@
 using Microsoft.AspNetCore.Builder;
 using Microsoft.AspNetCore.StaticFiles;
 using Microsoft.Extensions.FileProviders;
+using Microsoft.Extensions.Hosting;
 using Microsoft.Extensions.Logging;
 
 namespace TalleDex.Stubs.UpdateServer;
@@ -36,6 +37,9 @@ public sealed class Server : IDisposable
         Task.Run(() => app.StartAsync()).GetAwaiter().GetResult();
         return new Server(app);
     }
+
+    /// <summary>Blocks until the host stops: Ctrl+C or SIGTERM, both taken by its console lifetime.</summary>
+    public void WaitForShutdown() => _app.WaitForShutdown();
 
     public void Dispose()
     {
