@@ -210,8 +210,10 @@ public class UpdateJobTests
 
         cdn.Publish("1.0.0", 1, launcher: broken, launcherVersion: "9.0.0");
         var vm = Launcher(cdn.Config(), layout);
+        var carriedOn = Stages(vm);
         await vm.StartAsync();
         Assert.Equal(Stage.Ready, vm.Stage);
+        Assert.Equal([Stage.SelfUpdate, Stage.Checking, Stage.Verifying, Stage.Downloading, Stage.Applying, Stage.Ready], carriedOn);   // the game's progress shows
         Assert.Equal(original, File.ReadAllText(exe));
         Assert.True(SelfUpdater.WasRejected(layout.Meta, FileHash.Sha256(File.ReadAllBytes(broken))));
         var seen = Stages(vm);

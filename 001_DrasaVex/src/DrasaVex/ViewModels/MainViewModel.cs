@@ -187,6 +187,13 @@ public sealed partial class MainViewModel : ObservableObject
             var selfNewer = SelfUpdater.IsNewer(self, LauncherConfig.LauncherVersion);
             if (selfNewer && await TrySelfUpdateAsync(_pointer, self, ct))
                 return; // the new one is running
+            if (Stage == Stage.SelfUpdate)
+            {
+                // This build carries on: back to an update stage, or the game's progress would not show.
+                Stage = Stage.Checking;
+                Status = "Checking game files";
+                PhaseProgress = TotalProgress = 0;
+            }
 
             var mode = _nextMode;
             _nextMode = VerifyMode.Normal;
