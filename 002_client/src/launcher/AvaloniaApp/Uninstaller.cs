@@ -36,6 +36,7 @@ public static class Uninstaller
             catch (Exception e)
             {
                 failed.Add(dir + ": " + e.Message);
+                freed -= SizeOf(dir); // what is still there was not freed
             }
         }
 

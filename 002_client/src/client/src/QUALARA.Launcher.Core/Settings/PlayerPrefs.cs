@@ -263,7 +263,8 @@ public sealed class PlayerPrefs
 
     private void XmlSet(string key, string type, string value)
     {
-        var doc = Load() ?? new XDocument(new XElement("unity_prefs",
+        // Not Load(): a file that exists but cannot be read must not be replaced by this one key.
+        var doc = (File.Exists(LinuxFile!) ? XDocument.Load(LinuxFile!, LoadOptions.PreserveWhitespace) : null) ?? new XDocument(new XElement("unity_prefs",
             new XAttribute("version_major", "1"), new XAttribute("version_minor", "1")));
         var root = doc.Root!;
         var el = root.Elements("pref").LastOrDefault(e => (string?)e.Attribute("name") == key);
