@@ -40,6 +40,8 @@ public class WindowJobTests
     public void Window_EmbersStopWhenMinimisedOrPlaying_OrbSpinsWhileBusy_ClickOutsideClosesSettings()
     {
         using var home = new TestHome();
+        var unobserved = new List<Exception>();
+        TaskScheduler.UnobservedTaskException += (_, e) => unobserved.AddRange(e.Exception.InnerExceptions);
         var layout = new InstallLayout(Path.Combine(home.Dir, "mu"));
         var vm = new MainViewModel(TestHome.Config(), layout, Path.Combine(layout.Root, "TalleDexLauncher"), false) { Stage = Stage.Ready };
         var win = new MainWindow { DataContext = vm };
@@ -53,6 +55,8 @@ public class WindowJobTests
         win.FindControl<Button>("Minimize")!.RaiseEvent(new RoutedEventArgs(Button.ClickEvent));
         Assert.Equal(WindowState.Minimized, win.WindowState);
         Assert.True(embers.Paused);
+        GC.Collect(); GC.WaitForPendingFinalizers();   // the stopped orb loops leave no failed task behind
+        Assert.DoesNotContain(unobserved, e => e.Message.StartsWith("Looping animations"));
         win.WindowState = WindowState.Normal;
 
         vm.Stage = Stage.Downloading;

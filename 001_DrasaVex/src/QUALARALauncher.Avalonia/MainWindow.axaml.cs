@@ -129,8 +129,10 @@ namespace QUALARA.Launcher
             else if (_ambient == null)
             {
                 _ambient = new CancellationTokenSource();
-                _breathe.RunAsync(OrbCore, _ambient.Token);
-                _halo.RunAsync(OrbHalo, _ambient.Token);
+                // RunAsync runs a looping animation but faults the task it returns; observe that,
+                // or the finalizer logs it as an error.
+                _breathe.RunAsync(OrbCore, _ambient.Token).ContinueWith(t => t.Exception, TaskContinuationOptions.OnlyOnFaulted);
+                _halo.RunAsync(OrbHalo, _ambient.Token).ContinueWith(t => t.Exception, TaskContinuationOptions.OnlyOnFaulted);
             }
 
             var busy = !frozen && _vm?.Glyph == OrbGlyph.Busy;
