@@ -6,7 +6,7 @@ using QUALARA.Launcher.Core.IO;
 namespace QUALARA.Launcher.Core.Feed;
 
 /// <summary>feed.json is <em>testimony</em> and images are decoration — neither is input to the
-/// download pipeline (§XI, §A-11). Everything here is best-effort.</summary>
+/// download pipeline. Everything here is best-effort.</summary>
 public sealed class FeedClient(HttpClient http, LauncherConfig cfg, string cacheDir)
 {
     string CachePath => Path.Combine(cacheDir, "feed.json");
@@ -74,7 +74,7 @@ public sealed class NewsItem
     public string Tag { get; set; } = "";
     public string Summary { get; set; } = "";
     public string Url { get; set; } = "";
-    public string? Image { get; set; }   // HTTPS only, downloaded, hash-cached client-side (§XI D5)
+    public string? Image { get; set; }   // HTTPS only, downloaded, hash-cached client-side
 }
 
 public sealed class FeedLinks

@@ -16,7 +16,7 @@ public static class FileHash
         return Hex(hash.GetHashAndReset());
     }
 
-    /// <summary>The one hashing loop (§HAZ-D). Every path that hashes reads a real file — the receipt,
+    /// <summary>The one hashing loop. Every path that hashes reads a real file — the receipt,
     /// a download, a startup audit — sequentially, so the kernel serves it from its read-ahead rather
     /// than racing the scanner for the platter.</summary>
     internal static async Task HashStreamAsync(Stream s, IncrementalHash hash, Action<long>? progress, CancellationToken ct)
@@ -48,7 +48,7 @@ public static class FileHash
     });
 
     /// <summary>Buffered one-shot for bytes already in memory (the V1->V2 migration hashes an
-    /// in-memory array, §E-1).</summary>
+    /// in-memory array).</summary>
     public static string Sha256(ReadOnlySpan<byte> data) => Hex(SHA256.HashData(data));
     public static string Sha256(Stream s)
     {

@@ -7,7 +7,7 @@ public static class SafeFs
 {
     // Winlator's FUSE layer (service/core/FileService.cpp) translates Wine opens into host opens
     // one-to-one — an A/V scanner's short-lived read lock on our TEMP file turns Wine's open into a
-    // sharing violation, and the win is a retry, not rearchitecting the write path (§A-18).
+    // sharing violation, and the win is a retry, not rearchitecting the write path.
     static readonly int[] RetryDelaysMs = [50, 100, 250, 500, 1000, 2000, 3000, 5000];
 
     public static void Retry(Action op)
@@ -30,7 +30,7 @@ public static class SafeFs
         _ => false
     };
 
-    /// <summary>Disk full (§V-8). It is permanent, so it is never retried.</summary>
+    /// <summary>Disk full. It is permanent, so it is never retried.</summary>
     public static bool IsDiskFull(IOException e)
     {
         int code = e.HResult & 0xFFFF;  // ERROR_DISK_FULL = 112, ERROR_HANDLE_DISK_FULL = 39
@@ -38,7 +38,7 @@ public static class SafeFs
     }
 
     /// <summary>Same-filesystem rename over the target, clearing a read-only attribute on the
-    /// displaced file first (§A-2).</summary>
+    /// displaced file first.</summary>
     public static void MoveReplace(string from, string to)
     {
         Directory.CreateDirectory(Path.GetDirectoryName(to)!);
@@ -101,7 +101,7 @@ public static class SafeFs
     /// <summary>
     /// <para><b>Path containment is security, not tidiness.</b> A server-supplied path like
     /// <c>../../../AppData/Roaming/Microsoft/Windows/Start Menu/Programs/Startup/x.exe</c> would make a
-    /// valid launcher into a persistence dropper (§T5, §A-14). Manifest paths are untrusted.</para>
+    /// valid launcher into a persistence dropper. Manifest paths are untrusted.</para>
     /// <para>Every component is rejected on substance — empty, dot segments, colon (ADS and
     /// drive), and the two components Windows silently strips — and the resolved path is checked against
     /// the root separately, so a form this list missed still cannot escape.</para>
