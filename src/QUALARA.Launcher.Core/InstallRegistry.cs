@@ -51,7 +51,7 @@ public sealed class LinuxInstallRegistry : IInstallRegistry
     ///     machine-local and can be wiped independently of it)</summary>
     public static string Dir => Path.Combine(Platform.XdgConfigHome, "talledex");
 
-    private static string File_ => Path.Combine(Dir, "install-dir");
+    private static string FilePath => Path.Combine(Dir, "install-dir");
 
     public string? InstallDir
     {
@@ -59,7 +59,7 @@ public sealed class LinuxInstallRegistry : IInstallRegistry
         {
             try
             {
-                return File.Exists(File_) && File.ReadAllText(File_).Trim() is { Length: > 0 } t ? t : null;
+                return File.Exists(FilePath) && File.ReadAllText(FilePath).Trim() is { Length: > 0 } t ? t : null;
             }
             catch
             {
@@ -72,7 +72,7 @@ public sealed class LinuxInstallRegistry : IInstallRegistry
             {
                 try
                 {
-                    File.Delete(File_);
+                    File.Delete(FilePath);
                 }
                 catch
                 {
@@ -82,9 +82,9 @@ public sealed class LinuxInstallRegistry : IInstallRegistry
             }
 
             Directory.CreateDirectory(Dir);
-            var tmp = File_ + ".tmp";
+            var tmp = FilePath + ".tmp";
             File.WriteAllText(tmp, value + "\n");
-            File.Move(tmp, File_, true);
+            File.Move(tmp, FilePath, true);
         }
     }
 

@@ -27,7 +27,7 @@ public static class Log
     }
 
     /// <summary>The folder shown in the panel's toolbar.</summary>
-    public static string? Directory_ => _dir;
+    public static string? Folder => _dir;
 
     public static void Info(string m)
     {

@@ -26,8 +26,8 @@ public class App : Application
             var dir = Path.GetDirectoryName(exe)!;
 
             // Interactive preview never touches disk.
-            var prevStr = Arg("--render-preview");
-            var loc = prevStr == null ? Installer.Locate(dir)
+            var previewPath = Arg("--render-preview");
+            var loc = previewPath == null ? Installer.Locate(dir)
               : new InstallLocation(InstallFind.Direct, dir, Args.Contains("--missing") ? @"D:\Games\MU International" : null);
             var layout = new InstallLayout(loc.Root, "Game");
 
@@ -37,26 +37,26 @@ public class App : Application
                 Log.Init(layout.Logs);
 
                 // Register here too, not just after an install.
-                if (prevStr == null)
+                if (previewPath == null)
                     Installer.EnsureRegistered(layout.Root, exe, loc.Kind == InstallFind.OrphanRelocated);
             }
             Log.Info($"launcher {LauncherConfig.LauncherVersion} at {exe}: install {loc.Kind} {loc.Root}{(loc.MissingDir == null ? "" : $" (missing: {loc.MissingDir})")}");
 
-            if (prevStr == null)
+            if (previewPath == null)
                 PlayerPrefs.MigrateLegacy(LauncherConfig.Production.PlayerPrefsKey);
 
             var vm = new MainViewModel(LauncherConfig.Production, layout, exe, loc.NeedsInstall, loc.MissingDir);
             var win = new MainWindow { DataContext = vm };
             desktop.MainWindow = win;
 
-            if (prevStr is { } ps)
+            if (previewPath is { } png)
             {
-                vm.FillPreview(Enum.TryParse<Stage>(Arg("--state") ?? "Downloading", true, out var ps0) ? ps0 : Stage.Downloading);
+                vm.FillPreview(Enum.TryParse<Stage>(Arg("--state") ?? "Downloading", true, out var stage) ? stage : Stage.Downloading);
                 vm.SettingsOpen = Args.Contains("--settings");
                 if (vm.SettingsOpen) vm.Settings.Reload();
                 // --tab opens the settings modal on that pane.
                 if (Arg("--tab") is { } tabArg) vm.Settings.SelectTabCommand.Execute(tabArg);
-                win.RenderPreviewAndExit(ps);
+                win.RenderPreviewAndExit(png);
             }
             else
             {

@@ -35,7 +35,7 @@ public static class Converters
     public static readonly FuncValueConverter<int, string, bool> IsTab =
         new((t, p) => t == int.Parse(p ?? "-1"));
 
-    // ----- data-sync badge color -----
+    // ----- online badge color -----
     public static readonly FuncValueConverter<bool, IBrush?> OnlineBrush =
         new(on => on ? new SolidColorBrush(Color.Parse("#7CFF6B"))
                      : new SolidColorBrush(Color.Parse("#FF4A3A")));

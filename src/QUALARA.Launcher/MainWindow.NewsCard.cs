@@ -11,8 +11,8 @@ namespace QUALARA.Launcher;
 
 public partial class MainWindow : Window
 {
-    // Card shown for each entry of the art list; the click runs the list owner's command with the entry.
-    private Button BuildArtCard()
+    // Card shown for each entry of the news list; the click runs the list owner's command with the entry.
+    private Button BuildNewsCard()
     {
         var image = new Image { Stretch = Stretch.UniformToFill };
         image.Bind(Image.SourceProperty, new Binding("Image"));

@@ -44,7 +44,7 @@ namespace QUALARA.Launcher
             };
             _spin = new RotateTransform();
             InitializeComponent();
-            NewsList.ItemTemplate = new Avalonia.Controls.Templates.FuncDataTemplate<NewsCard>((_, _) => BuildArtCard());
+            NewsList.ItemTemplate = new Avalonia.Controls.Templates.FuncDataTemplate<NewsCard>((_, _) => BuildNewsCard());
             SizeToScreen();
             Frame.PointerPressed += OnDragPressed;         // the frame is the drawn window edge — drag that
             StartOrbAnimations();

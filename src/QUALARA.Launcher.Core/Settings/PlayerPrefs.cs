@@ -114,11 +114,11 @@ public sealed class PlayerPrefs
     /// own <c>MUO.</c> prefs is copied to it first.</summary>
     public static string LinuxFileFor(string subKey)
     {
-        var key = LinuxPathFor(subKey);
+        var path = LinuxPathFor(subKey);
         try
         {
-            if (File.Exists(key))
-                return key;
+            if (File.Exists(path))
+                return path;
             var ours =
                 LegacySubKeys.Select(LinuxPathFor)
                     .Append(LinuxUnresolvedPath)
@@ -128,9 +128,9 @@ public sealed class PlayerPrefs
                     .FirstOrDefault();
             if (ours != null)
             {
-                Directory.CreateDirectory(Path.GetDirectoryName(key)!);
-                File.Copy(ours, key);
-                Log.Info($"prefs: adopted {ours} as {key}");
+                Directory.CreateDirectory(Path.GetDirectoryName(path)!);
+                File.Copy(ours, path);
+                Log.Info($"prefs: adopted {ours} as {path}");
             }
         }
         catch (Exception e)
@@ -138,7 +138,7 @@ public sealed class PlayerPrefs
             // Adoption is best-effort: the key path stays the truth.
             Log.Warn("prefs: could not adopt a legacy prefs file: " + e.Message);
         }
-        return key;
+        return path;
     }
 
     /// <summary>DJB2 (<c>hash = hash * 33 ^ byte</c>, seed 5381) over the key's

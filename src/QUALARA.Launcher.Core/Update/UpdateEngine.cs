@@ -13,7 +13,7 @@ public sealed class UpdateEngine {
     private HttpClient _http;
     private readonly MirrorSet _mirrors;
     private ChannelClient? _channelClient;
-    private ChannelClient _channel => _channelClient ??= new ChannelClient(_http, _config, _mirrors);
+    private ChannelClient Channel => _channelClient ??= new ChannelClient(_http, _config, _mirrors);
     private static readonly long ReportInterval = Stopwatch.Frequency / 10; // 100ms
     private long _lastReportTicks;
     private UpdatePhase _lastPhase;
@@ -28,13 +28,13 @@ public sealed class UpdateEngine {
     public async Task<ChannelPointer> FetchPointerAsync(CancellationToken ct) {
         Report(UpdatePhase.Checking);
         var state = LoadState();
-        var c = await _channel.GetPointerAsync(state.LastSeq, ct).ConfigureAwait(false);
+        var c = await Channel.GetPointerAsync(state.LastSeq, ct).ConfigureAwait(false);
         if (c.Seq > state.LastSeq) { state.LastSeq = c.Seq; SafeFs.WriteJsonAtomic(_layout.State, state, ProtocolJson.Default.InstallState); }
         return c;
     }
     public async Task<CheckResult> CheckAsync(ChannelPointer p, VerifyMode mode, CancellationToken ct) {
         var game = Platform.Game(p, _config.Platform) ?? throw new UpdateException($"MU International for {_config.Platform} is not available yet. Please check the website for news.");
-        var (manifest, msha) = await _channel.GetManifestAsync(game, ct).ConfigureAwait(false);
+        var (manifest, msha) = await Channel.GetManifestAsync(game, ct).ConfigureAwait(false);
         var state = LoadState();
         // A leftover journal means a previous run stopped mid-swap. Replaying needs
         // the staged files intact, so finish that before deciding what's missing.
