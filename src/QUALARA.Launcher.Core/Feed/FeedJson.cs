@@ -1,13 +1,9 @@
-#nullable enable
+using System.Text.Json.Serialization;
 
-namespace QUALARA.Launcher.Core.Feed
+namespace QUALARA.Launcher.Core.Feed;
+
+[JsonSourceGenerationOptions(PropertyNamingPolicy = JsonKnownNamingPolicy.CamelCase, DefaultIgnoreCondition = JsonIgnoreCondition.WhenWritingNull)]
+[JsonSerializable(typeof(LauncherFeed))]
+public partial class FeedJson : JsonSerializerContext
 {
-    [global::System.Text.Json.Serialization.JsonSourceGenerationOptions(
-        PropertyNamingPolicy = global::System.Text.Json.Serialization.JsonKnownNamingPolicy.CamelCase,
-        DefaultIgnoreCondition = global::System.Text.Json.Serialization.JsonIgnoreCondition.WhenWritingNull)]
-    [global::System.Text.Json.Serialization.JsonSerializable(typeof(global::QUALARA.Launcher.Core.Feed.LauncherFeed))]
-    public partial class FeedJson : global::System.Text.Json.Serialization.JsonSerializerContext
-    {
-    }
 }
-#nullable restore

@@ -1,8 +1,10 @@
-namespace QUALARA.Launcher.Core.Settings
+using System.Text.Json;
+using System.Text.Json.Serialization;
+
+namespace QUALARA.Launcher.Core.Settings;
+
+[JsonSourceGenerationOptions(JsonSerializerDefaults.General, WriteIndented = true, UseStringEnumConverter = true)]
+[JsonSerializable(typeof(LaunchOptions))]
+public partial class LaunchJson : JsonSerializerContext
 {
-    [global::System.Text.Json.Serialization.JsonSourceGenerationOptionsAttribute(global::System.Text.Json.JsonSerializerDefaults.General, WriteIndented = true, UseStringEnumConverter = true)]
-    [global::System.Text.Json.Serialization.JsonSerializable(typeof(global::QUALARA.Launcher.Core.Settings.LaunchOptions))]
-    public partial class LaunchJson : global::System.Text.Json.Serialization.JsonSerializerContext
-    {
-    }
 }
