@@ -29,7 +29,7 @@ public class App : Application
             var previewPath = Arg("--render-preview");
             var loc = previewPath == null ? Installer.Locate(dir)
               : new InstallLocation(InstallFind.Direct, dir, Args.Contains("--missing") ? @"D:\Games\MU International" : null);
-            var layout = new InstallLayout(loc.Root, "Game");
+            var layout = new InstallLayout(loc.Root, LauncherConfig.Production.GameFolder);
 
             if (!loc.NeedsInstall)
             {

@@ -86,7 +86,7 @@ namespace QUALARA.Launcher
         private async void OnPickFolder(object? sender, RoutedEventArgs e)
         {
             var picks = await StorageProvider.OpenFolderPickerAsync(
-                new Avalonia.Platform.Storage.FolderPickerOpenOptions { Title = "Install MU International in…", AllowMultiple = false });
+                new FolderPickerOpenOptions { Title = "Install MU International in…", AllowMultiple = false });
             if (picks.Count > 0 && picks[0].TryGetLocalPath() is { } p && DataContext is MainViewModel vm) vm.SetInstallFolder(p);
         }
 
@@ -94,7 +94,7 @@ namespace QUALARA.Launcher
         private async void OnLocateExisting(object? sender, RoutedEventArgs e)
         {
             var picks = await StorageProvider.OpenFolderPickerAsync(
-                new Avalonia.Platform.Storage.FolderPickerOpenOptions { Title = "Find your MU International folder", AllowMultiple = false });
+                new FolderPickerOpenOptions { Title = "Find your MU International folder", AllowMultiple = false });
             if (picks.Count > 0 && picks[0].TryGetLocalPath() is { } p && DataContext is MainViewModel vm) vm.LocateExisting(p);
         }
 
@@ -162,7 +162,6 @@ namespace QUALARA.Launcher
                     Stage.Arrange(new Rect(0, 0, DesignW, DesignH));
                     rt.Render(Stage);
                     rt.Save(path);
-                    GC.KeepAlive(rt);
                     App.Shutdown();
                 }
             };

@@ -18,7 +18,7 @@ internal static partial class Program
         var path = LegacyHost.LauncherPath(args);
         SelfUpdater.CleanupAfterUpdate(args, path);
 
-        if (args.Contains("--uninstall"))
+        if (args.Contains(AppsAndFeatures.UninstallArg))
         {
             using var held = new SingleInstance();
             return Installer.Uninstall(path, !held.Acquired);
@@ -30,7 +30,7 @@ internal static partial class Program
         // must be RELIABLE, not hopeful: never focus-away-and-exit — that strands the
         // new child with nothing on screen if the parent has not released the lock.
         // Wait out the parent's exit, then take over the single instance ourselves.
-        if (!single.Acquired && !preview && !args.Contains("--updated-from")) { Shell.FocusExisting(WindowTitle); return 0; }
+        if (!single.Acquired && !preview && !args.Contains(SelfUpdater.RelaunchArg)) { Shell.FocusExisting(WindowTitle); return 0; }
         if (!preview) single.AcquireWhenFree();
 
         AppDomain.CurrentDomain.UnhandledException += (_, e) => Log.Error("unhandled", e.ExceptionObject as Exception);

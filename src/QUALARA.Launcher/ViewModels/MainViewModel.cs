@@ -280,7 +280,7 @@ public sealed partial class MainViewModel : ObservableObject
     {
         var must = SelfUpdater.MustUpdate(p, LauncherConfig.LauncherVersion);
 
-        var justInstalled = App.Args.Contains("--updated-from");
+        var justInstalled = App.Args.Contains(SelfUpdater.RelaunchArg);
         var exeWritable = true;
         var refused =
             justInstalled         ? "this launcher was just installed by a self-update" :

@@ -54,7 +54,7 @@ public sealed partial class SettingsViewModel : ObservableObject
     public string[] Resolutions { get; }
     public string[] WindowModeOptions { get; } = { "Fullscreen", "Borderless", "Windowed" };
     public string[] Tabs { get; } = { "Graphics", "Display", "Audio", "Game", "Launcher" };
-    public string[] GameWindowOptions { get; } = Enumerable.Range(1, 5).Select(n => n.ToString()).ToArray();
+    public string[] GameWindowOptions { get; } = Enumerable.Range(1, LaunchOptions.MaxGameWindows).Select(n => n.ToString()).ToArray();
 
     public string InstallPath => _layout.Root;
     public string LauncherVersion => LauncherConfig.LauncherVersion.ToString(3);
@@ -112,7 +112,7 @@ public sealed partial class SettingsViewModel : ObservableObject
                 DamageView = _store.DamageViewMode;
             }
         }
-        catch (System.Exception e)
+        catch (Exception e)
         {
             Log.Error("settings load", e);
             GameSettingsAvailable = false;
@@ -122,7 +122,7 @@ public sealed partial class SettingsViewModel : ObservableObject
         {
             // Launcher-side options are always available from our own store.
             OverrideDisplay = _opts.OverrideDisplay;
-            Resolution = System.Math.Max(0, System.Array.IndexOf(Resolutions, $"{_opts.Width} x {_opts.Height}"));
+            Resolution = Math.Max(0, Array.IndexOf(Resolutions, $"{_opts.Width} x {_opts.Height}"));
             WindowMode = (int)_opts.Mode;
             CloseOnPlay = _opts.CloseLauncherOnPlay;
             GameWindows = _opts.GameWindowCount - 1;
@@ -137,7 +137,7 @@ public sealed partial class SettingsViewModel : ObservableObject
         {
             SaveCore();
         }
-        catch (System.Exception e)
+        catch (Exception e)
         {
             Log.Error("settings save", e);
             Message = "The settings could not be saved: " + e.Message;
@@ -206,7 +206,7 @@ public sealed partial class SettingsViewModel : ObservableObject
     private void SelectTab(string index) => Tab = int.Parse(index);
 
     [RelayCommand]
-    private async System.Threading.Tasks.Task Repair() => await _main.RepairAsync();
+    private async Task Repair() => await _main.RepairAsync();
 
     [RelayCommand]
     private void OpenLogs() => Shell.OpenFolder(_layout.Logs);
@@ -219,7 +219,7 @@ public sealed partial class SettingsViewModel : ObservableObject
     /// </summary>
     private static string[] DisplayModes()
     {
-        var modes = new System.Collections.Generic.List<(int w, int h)>
+        var modes = new List<(int w, int h)>
         {
             (1280, 720), (1366, 768), (1600, 900), (1920, 1080),
             (2560, 1440), (3440, 1440), (3840, 2160),
