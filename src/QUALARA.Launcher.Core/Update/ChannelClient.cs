@@ -113,7 +113,7 @@ public sealed class ChannelClient
                 throw new UpdateException("Manifest version does not match the pointer.");
             foreach (var file in manifest.Files)
             {
-                if (file.Sha256 is not { Length: 64 } h || file.Sha256.Any(c => !Uri.IsHexDigit(c)))
+                if (file.Sha256 is not { Length: 64 } || file.Sha256.Any(c => !Uri.IsHexDigit(c)))
                     throw new UpdateException("Bad hash in manifest for " + file.Path + ".");
                 file.Sha256 = file.Sha256.ToLowerInvariant();
             }
