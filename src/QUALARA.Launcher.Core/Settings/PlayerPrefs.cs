@@ -243,7 +243,7 @@ public sealed class PlayerPrefs
     {
         try
         {
-            return File.Exists(LinuxFile!) ? XDocument.Load(LinuxFile!, LoadOptions.PreserveWhitespace) : null;
+            return Read();
         }
         catch (Exception e)
         {
@@ -252,6 +252,9 @@ public sealed class PlayerPrefs
             return null;
         }
     }
+
+    private XDocument? Read() =>
+        File.Exists(LinuxFile!) ? XDocument.Load(LinuxFile!, LoadOptions.PreserveWhitespace) : null;
 
     private Entry? XmlGet(string key)
     {
@@ -263,8 +266,8 @@ public sealed class PlayerPrefs
 
     private void XmlSet(string key, string type, string value)
     {
-        // Not Load(): a file that exists but cannot be read must not be replaced by this one key.
-        var doc = (File.Exists(LinuxFile!) ? XDocument.Load(LinuxFile!, LoadOptions.PreserveWhitespace) : null) ?? new XDocument(new XElement("unity_prefs",
+        // Read(), not Load(): a file that exists but cannot be read must not be replaced by this one key.
+        var doc = Read() ?? new XDocument(new XElement("unity_prefs",
             new XAttribute("version_major", "1"), new XAttribute("version_minor", "1")));
         var root = doc.Root!;
         var el = root.Elements("pref").LastOrDefault(e => (string?)e.Attribute("name") == key);
