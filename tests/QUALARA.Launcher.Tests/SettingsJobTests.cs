@@ -87,7 +87,8 @@ public class SettingsJobTests
     {
         using var home = new TestHome();
         var (vm, _) = Installed(home, installMode: true);
-        vm.OpenWebsiteCommand.Execute(null);
+        // Each open is awaited before the next: the recording xdg-open processes would otherwise race.
+        vm.OpenWebsiteCommand.Execute(null); home.WaitOpened(1);
         vm.OpenRankingsCommand.Execute(null);
         Assert.Equal(["http://127.0.0.1:9", "http://127.0.0.1:9/rankings"], home.WaitOpened(2));
 
@@ -102,9 +103,9 @@ public class SettingsJobTests
         await vm.StartAsync();
         var card = Assert.Single(vm.News);
         Assert.Equal(("EVENT", "14 Nov 2026"), (card.Tag, card.Date));
-        vm.OpenDiscordCommand.Execute(null);
-        vm.OpenRankingsCommand.Execute(null);
-        vm.OpenWebsiteCommand.Execute(null);
+        vm.OpenDiscordCommand.Execute(null); home.WaitOpened(1);
+        vm.OpenRankingsCommand.Execute(null); home.WaitOpened(2);
+        vm.OpenWebsiteCommand.Execute(null); home.WaitOpened(3);
         vm.OpenNewsCommand.Execute(card);
         Assert.Equal(["https://discord.example/mu", "https://site.example/top", "http://127.0.0.1:9", "https://site.example/siege"], home.WaitOpened(4));
     }
